@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using WixInstallBAControls;
 using RoundedButtonType = WixInstallBAControls.RoundedButtonType;
+using SetupView = WixInstallBA.Views.SetupView;
 using WixInstallBA;
 using WixToolset.BootstrapperApplicationApi;
 

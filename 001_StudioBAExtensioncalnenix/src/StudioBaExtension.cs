@@ -362,7 +362,7 @@ namespace StudioBAExtension.calnenix
 
             if (e.ShouldExecute)
             {
-                InstallerUiSurface.SetStudioUpdatePackageText(e.PackageId, finished: false);
+                InstallerUiSurface.SetStudioUpdatePackageText(e.PackageId, completed: false);
             }
         }
 
@@ -462,7 +462,7 @@ namespace StudioBAExtension.calnenix
 
             if (e.Status >= 0)
             {
-                InstallerUiSurface.SetStudioUpdatePackageText(e.PackageId, finished: true);
+                InstallerUiSurface.SetStudioUpdatePackageText(e.PackageId, completed: true);
             }
         }
 
@@ -596,7 +596,7 @@ namespace StudioBAExtension.calnenix
             var command = WixInstallBA.WixInstallBA.SetupModel?.Command;
             // Either marker alone is enough. A null command counts as a top-level run.
             return command != null && (command.Display == Display.Embedded ||
-                                       command.Relation != Relation.None);
+                                       command.Relation != RelationType.None);
         }
     }
 }

@@ -160,7 +160,7 @@ namespace StudioBAExtension.calnenix
                 "waiting for processes running from the install directory to exit",
                 () => AssertInstallDirectoryNotInUse(installDirectory),
                 $"Directory={installDirectory}",
-                installDirectory);
+                new[] { installDirectory });
         }
 
         private static void AssertInstallDirectoryNotInUse(string installDirectory)
