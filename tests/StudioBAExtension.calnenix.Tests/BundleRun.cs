@@ -26,7 +26,7 @@ namespace StudioBAExtension.calnenix.Tests
 
         internal BundleRun(LaunchAction action = LaunchAction.Install, Display display = Display.Full, RelationType relation = RelationType.None, params string[] variables)
         {
-            RunInWorkingFolder("/bin/sh", "long-path-prefix.sh");
+            Run("/bin/sh", "long-path-prefix.sh");
             Root = Path.Combine(Path.GetTempPath(), "studio-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", LocalAppData);
@@ -80,7 +80,7 @@ namespace StudioBAExtension.calnenix.Tests
             foreach (var file in files)
                 File.WriteAllText(Path.Combine(directory, file), "old " + file);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "studio", "Studio.exe"), Path.Combine(directory, "Studio.exe"), true);
-            RunInWorkingFolder("chmod", "+x \"" + Path.Combine(directory, "Studio.exe") + "\"");
+            Run("chmod", "+x \"" + Path.Combine(directory, "Studio.exe") + "\"");
         }
 
         internal string StudioCalls(string directory)
@@ -124,7 +124,8 @@ namespace StudioBAExtension.calnenix.Tests
         }
 
         internal static bool IsWpfUnavailable(Exception e) =>
-            (e is FileNotFoundException || e is TypeLoadException) && e.Message.Contains("Presentation");
+            (e is FileNotFoundException || e is TypeLoadException || e is MissingMemberException || e is BadImageFormatException)
+            && (e.Message.Contains("Presentation") || e.Message.Contains("System.Windows"));
 
         public void Dispose()
         {
@@ -133,7 +134,7 @@ namespace StudioBAExtension.calnenix.Tests
             Directory.Delete(Root, true);
         }
 
-        private static void RunInWorkingFolder(string program, string arguments)
+        internal static void Run(string program, string arguments)
         {
             using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }))
                 process.WaitForExit();
