@@ -56,7 +56,7 @@ namespace StudioBAExtension.calnenix.Tests
         [Fact]
         public void ShutdownRemovesTheSignalFolderOnlyUnderTemp()
         {
-            var outside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "signal-" + Guid.NewGuid().ToString("N"));
+            var outside = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".studio-signal-" + Guid.NewGuid().ToString("N"));
             using (var run = new BundleRun())
             {
                 var underTemp = Path.Combine(run.Root, "signal");
