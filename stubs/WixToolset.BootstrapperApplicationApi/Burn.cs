@@ -105,6 +105,8 @@ namespace WixToolset.BootstrapperApplicationApi
         public ExecutePackageCompleteEventArgs Raise(ExecutePackageCompleteEventArgs e) => Raise(ExecutePackageComplete, e);
         public ExecuteProgressEventArgs Raise(ExecuteProgressEventArgs e) => Raise(ExecuteProgress, e);
         public ExecuteProcessCancelEventArgs Raise(ExecuteProcessCancelEventArgs e) => Raise(ExecuteProcessCancel, e);
+        public ExecuteMsiMessageEventArgs Raise(ExecuteMsiMessageEventArgs e) => Raise(ExecuteMsiMessage, e);
+        public ProgressEventArgs Raise(ProgressEventArgs e) => Raise(Progress, e);
         public ErrorEventArgs Raise(ErrorEventArgs e) => Raise(Error, e);
         public ShutdownEventArgs Raise(ShutdownEventArgs e) => Raise(Shutdown, e);
 
