@@ -3,7 +3,7 @@
 // StudioBAExtension, registers it, and raises Burn's events in Burn's order for the planned action.
 //
 // mono StudioBAExtension.Example.exe ACTION DISPLAY [Name=Value ...] [--related CODE:RELATION:VERSION ...]
-//      [--present PACKAGE ...] [--payload studio-files.zip]
+//      [--present PACKAGE ...] [--payload studio-files.zip] [--layout-property Name=Value ...]
 //   ACTION: install, repair, uninstall, layout; DISPLAY: full, passive, quiet
 using System;
 using System.Collections.Generic;
@@ -24,10 +24,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         if (args.Length < 2)
-        {
-            Console.Error.WriteLine("usage: StudioBAExtension.Example ACTION DISPLAY [Name=Value ...] [--related CODE:RELATION:VERSION ...] [--present PACKAGE ...] [--payload ZIP]");
-            return 2;
-        }
+            return Usage();
 
         var action = (LaunchAction)Enum.Parse(typeof(LaunchAction), args[0], true);
         var display = args[1] == "quiet" ? Display.None : (Display)Enum.Parse(typeof(Display), args[1], true);
@@ -41,6 +38,7 @@ internal static class Program
         var related = new List<string[]>();
         var present = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string payload = null;
+        var layoutProperties = new List<Property>();
         for (var i = 2; i < args.Length; i++)
         {
             if (args[i] == "--related")
@@ -49,8 +47,12 @@ internal static class Program
                 present.Add(args[++i]);
             else if (args[i] == "--payload")
                 payload = Path.GetFullPath(args[++i]);
-            else
+            else if (args[i] == "--layout-property")
+                layoutProperties.Add(new Property { Id = args[++i].Split('=')[0], Value = args[i].Substring(args[i].IndexOf('=') + 1) });
+            else if (args[i].IndexOf('=') > 0)
                 variables[args[i].Substring(0, args[i].IndexOf('='))] = args[i].Substring(args[i].IndexOf('=') + 1);
+            else
+                return Usage();
         }
 
         // The host: its models over Burn's engine, then the plug-in it creates and registers.
@@ -59,6 +61,9 @@ internal static class Program
             engine.SetVariableString(variable.Key, variable.Value, false);
         s_burn = new DefaultBootstrapperApplication(engine);
         var model = new SetupModel(s_burn, new BootstrapperCommand(action, display, RelationType.None));
+        // A run from a layout made earlier: the host gives the properties that layout saved.
+        if (layoutProperties.Count > 0)
+            model.LayoutSettings = new LayoutSettings { CurrentImageIsLayout = true, Properties = layoutProperties };
         var viewModel = new SetupViewModel();
         WixInstallBA.WixInstallBA.SetupModel = model;
         WixInstallBA.WixInstallBA.SetupViewModel = viewModel;
@@ -88,7 +93,7 @@ internal static class Program
             {
                 var relation = ParseRelation(bundle[1]);
                 var recommended = relation != RelationType.Upgrade ? RelatedBundlePlanType.None
-                    : Version.Parse(bundle[2]) > version ? RelatedBundlePlanType.Downgrade : RelatedBundlePlanType.Upgrade;
+                    : Version.TryParse(bundle[2], out var other) && other > version ? RelatedBundlePlanType.Downgrade : RelatedBundlePlanType.Upgrade;
                 var plan = new PlanRelatedBundleTypeEventArgs { BundleCode = bundle[0], RecommendedType = recommended, Type = recommended };
                 status = Raise("PlanRelatedBundleType", () => s_burn.Raise(plan), status);
                 relatedPlans.Add($"{bundle[0]}: {plan.Type}");
@@ -148,6 +153,8 @@ internal static class Program
         Console.WriteLine();
         Console.WriteLine("== Summary");
         Console.WriteLine($"Result: 0x{status:X8}; planned action: {model.PlannedAction}; install state: {viewModel.InstallState}");
+        if (viewModel.ErrorCode != 0)
+            Console.WriteLine($"Error: 0x{viewModel.ErrorCode:X8}: {viewModel.DisplayMessage}");
         Console.WriteLine("Related bundle plans: " + (relatedPlans.Count == 0 ? "<none>" : string.Join("; ", relatedPlans)));
         Console.WriteLine("Packages: " + (packagePlans.Count == 0 ? "<not planned>" : string.Join("; ", packagePlans)));
         Console.WriteLine("Layout properties: " + string.Join("; ", model.LayoutSettings.Properties?.Select(p => p.Id + "=" + p.Value) ?? new[] { "<none>" }));
@@ -177,6 +184,12 @@ internal static class Program
                 : $"!! {name}: the handler threw {e.GetType().Name}: {e.Message}. Burn fails {name}.");
             return Failure;
         }
+    }
+
+    private static int Usage()
+    {
+        Console.Error.WriteLine("usage: StudioBAExtension.Example ACTION DISPLAY [Name=Value ...] [--related CODE:RELATION:VERSION ...] [--present PACKAGE ...] [--payload ZIP] [--layout-property Name=Value ...]");
+        return 2;
     }
 
     private static int Raise(string name, Action raise, int status = 0) => Raise(name, () => { raise(); return 0; }, status);

@@ -110,7 +110,7 @@ namespace StudioBAExtension.calnenix.Tests
 
         /// <summary>
         /// Runs a handler whose last step shows UI text: under Mono that step throws once it
-        /// reaches WPF, which cannot load here (see ../shared/PROJECT.md). Other failures pass.
+        /// reaches WPF, which cannot load here (see the README's "What does not run here"). Other failures pass.
         /// </summary>
         internal static void UntilWpf(Action handler)
         {
