@@ -84,10 +84,11 @@ namespace WixInstallBAControls
     {
         protected static WixInstallBA.Views.SetupView View => WixInstallBA.WixInstallBA.SetupView;
 
+        /// <summary>Marks the run cancelled: the pages follow InstallState.Cancel, the extension stops the apply.</summary>
         protected void ButtonClick_CancelApplication(object sender, RoutedEventArgs e)
         {
             WixInstallBA.WixInstallBA.SetupModel.IsInstallationCancelled = true;
-            View.Close();
+            WixInstallBA.WixInstallBA.SetupViewModel.InstallState = WixInstallBA.InstallState.Cancel;
         }
 
         protected void ButtonClick_PageChange_CancelPage(object sender, RoutedEventArgs e) => View.ButtonClick_PageChange_Modal(sender, e, View.Pages["CancelPage"], false);

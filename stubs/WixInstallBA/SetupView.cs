@@ -1,10 +1,14 @@
-// Plain stand-in for the host's window (a WPF Window): it keeps the pages by name, the current
-// page and the page sequence, and shows the modal dialog. WPF does not run on this machine.
+// Plain stand-in for the host's window (a WPF Window): it holds the page library's pages by name,
+// the current page and the page sequence, and its one modal dialog. WPF does not run on this machine.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using WixInstallBAControls;
+using WixToolset.BootstrapperApplicationApi;
 
 namespace WixInstallBA.Views
 {
@@ -18,10 +22,21 @@ namespace WixInstallBA.Views
 
         private readonly Grid _host = new Grid();
         private readonly Stack<Grid> _modalParents = new Stack<Grid>();
+        private readonly ModalDialog _dialog = new ModalDialog { Visibility = Visibility.Collapsed };
 
+        /// <summary>
+        /// The window with the pages of the page library shipped beside the host (each control holds
+        /// its root grid, e.g. ErrorUserControl its ErrorPage) and its modal dialog, hidden until shown.
+        /// </summary>
         public SetupView()
         {
             Content = _host;
+            foreach (var type in Assembly.Load("SetupPagesLib").GetExportedTypes().Where(t => t.Name.EndsWith("UserControl") && typeof(UserControlBase).IsAssignableFrom(t)))
+            {
+                var control = (UserControlBase)Activator.CreateInstance(type);
+                AddPage(control, (Grid)control.FindName(type.Name.Replace("UserControl", "Page")));
+            }
+            _host.Children.Add(_dialog);
         }
 
         /// <summary>The pages by the name of their root grid, e.g. "ProgressPage".</summary>
@@ -55,11 +70,17 @@ namespace WixInstallBA.Views
             page.Visibility = Visibility.Visible;
         }
 
+        /// <summary>
+        /// Shows a page or a UI sequence's page: "Maintenance" the maintenance page, an action's name
+        /// ("Repair", ...) the progress page its apply starts on. Records the name of the page shown.
+        /// </summary>
         public void UpdateCurrentPageAndUISequence(string name)
         {
-            if (!UISequence.Contains(name))
-                UISequence.Add(name);
-            ShowPage(name);
+            var page = Pages.ContainsKey(name) ? name : Pages.ContainsKey(name + "Page") ? name + "Page"
+                : Enum.IsDefined(typeof(LaunchAction), name) ? "ProgressPage" : name;
+            if (!UISequence.Contains(page))
+                UISequence.Add(page);
+            ShowPage(page);
         }
 
         public void ButtonClick_PageChange_ProgressPage(object sender, RoutedEventArgs e) => ShowPage("ProgressPage");
@@ -82,17 +103,34 @@ namespace WixInstallBA.Views
                 ShowPage(parent.Name);
         }
 
-        /// <summary>Shows the modal dialog; OK runs <paramref name="okAction"/>, Cancel runs <paramref name="cancelAction"/>.</summary>
+        /// <summary>
+        /// Shows the window's modal dialog, from any thread, and returns once a button is pressed:
+        /// OK runs <paramref name="okAction"/>, Cancel runs <paramref name="cancelAction"/>, Quit only closes.
+        /// </summary>
         public void ShowModalDialog(string title, string message, string quitText, Func<(bool, string)> okAction, Action cancelAction, DialogType dialogType, bool showQuit)
         {
-            var dialog = new ModalDialog { Title = title, Message = message };
-            var window = new Window { Owner = this, Title = title, Content = dialog, SizeToContent = SizeToContent.WidthAndHeight };
-            ((RoundedButton)dialog.FindName("OkButton")).Click += (s, a) => { okAction?.Invoke(); window.Close(); };
-            var cancelButton = (RoundedButton)dialog.FindName("CancelButton");
-            cancelButton.Visibility = dialogType == DialogType.OkCancel && cancelAction != null ? Visibility.Visible : Visibility.Collapsed;
-            cancelButton.Click += (s, a) => { cancelAction(); window.Close(); };
-            ((RoundedButton)dialog.FindName("QuitButton")).Click += (s, a) => window.Close();
-            window.ShowDialog();
+            Dispatcher.Invoke(() =>
+            {
+                var answered = new DispatcherFrame();
+                var actions = new Dictionary<string, Action> { ["OkButton"] = () => okAction?.Invoke(), ["CancelButton"] = () => cancelAction(), ["QuitButton"] = () => { } };
+                RoutedEventHandler answer = (s, a) => { actions[((FrameworkElement)s).Name](); answered.Continue = false; };
+                _dialog.Title = title;
+                _dialog.Message = message;
+                ((RoundedButton)_dialog.FindName("CancelButton")).Visibility = dialogType == DialogType.OkCancel && cancelAction != null ? Visibility.Visible : Visibility.Collapsed;
+                foreach (var name in actions.Keys)
+                    ((RoundedButton)_dialog.FindName(name)).Click += answer;
+                _dialog.Visibility = Visibility.Visible;
+                try
+                {
+                    Dispatcher.PushFrame(answered);
+                }
+                finally
+                {
+                    foreach (var name in actions.Keys)
+                        ((RoundedButton)_dialog.FindName(name)).Click -= answer;
+                    _dialog.Visibility = Visibility.Collapsed;
+                }
+            });
         }
 
         private void Step(int offset)
