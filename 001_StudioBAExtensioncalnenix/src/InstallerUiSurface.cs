@@ -115,7 +115,7 @@ namespace StudioBAExtension.calnenix
                         // Published before anything else can throw, so the catch below always has
                         // a window to withdraw.
                         AssignSetupViewStatic(view);
-                        view.ShowAndWait();
+                        view.Show();
                         view.DataContext = WixInstallBA.WixInstallBA.SetupViewModel;
 
                         // Read once so the page choice and the update-wording check below act on

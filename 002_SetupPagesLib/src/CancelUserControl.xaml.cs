@@ -100,7 +100,7 @@ namespace SetupPagesLib
 
             // Set the Cancel hold on this progress event
             // if cancelPage is visible for user select cancel option
-            if (CancelPage.Visibility == Visibility.Visible)
+            if (Dispatcher.Invoke(() => CancelPage.Visibility) == Visibility.Visible)
             {
                 // The stopwatch only runs when a wait happens, so the elapsed time is logged only
                 // for real pauses.

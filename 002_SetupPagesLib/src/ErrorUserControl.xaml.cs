@@ -69,9 +69,9 @@ namespace SetupPagesLib
                     return;
                 }
 
-                // Only a Cancel state switches to this page; other states just refresh the
-                // requirements link below.
-                if (viewModel.InstallState == InstallState.Cancel)
+                // A Cancel, Failed or RolledBack state switches to this page; other states just
+                // refresh the requirements link below.
+                if (viewModel.InstallState == InstallState.Cancel || viewModel.InstallState == InstallState.Failed || viewModel.InstallState == InstallState.RolledBack)
                 {
                     viewModel.IsCancelEnabled = false;
 

@@ -28,17 +28,17 @@ namespace SetupPagesLib
         public MaintenanceUserControl()
         {
             InitializeComponent();
-            s_maitenanceUserControlProperty = System.Windows.DependencyProperty.Register("InstallState",
+            s_maitenanceUserControlProperty ??= System.Windows.DependencyProperty.Register("InstallState",
             typeof(WixInstallBA.InstallState), typeof(MaintenanceUserControl),
             new System.Windows.PropertyMetadata(WixInstallBA.InstallState.Detecting,
             new System.Windows.PropertyChangedCallback(IsMaintenanceModeOccurredCallback)));
 
-            s_maintenanceUserControlPlannedActionProperty = System.Windows.DependencyProperty.Register("PlannedAction",
+            s_maintenanceUserControlPlannedActionProperty ??= System.Windows.DependencyProperty.Register("PlannedAction",
             typeof(LaunchAction), typeof(MaintenanceUserControl),
             new System.Windows.PropertyMetadata(LaunchAction.Unknown,
             new System.Windows.PropertyChangedCallback(IsPlannedActionChangeOccurredCallBack)));
 
-            s_maintenanceUserControlActionModifiedProperty = System.Windows.DependencyProperty.Register("MaintenanceModeAction",
+            s_maintenanceUserControlActionModifiedProperty ??= System.Windows.DependencyProperty.Register("MaintenanceModeAction",
             typeof(string), typeof(MaintenanceUserControl),
             new System.Windows.PropertyMetadata(string.Empty,
             new System.Windows.PropertyChangedCallback(IsActionModifiedChangeOccurredCallBack)));

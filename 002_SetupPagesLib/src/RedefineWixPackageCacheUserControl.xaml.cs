@@ -138,9 +138,8 @@ namespace SetupPagesLib
                 {
                     process.WaitForExit();
                     // Exit codes are matched against Error. The engine variable is updated only
-                    // for Success and for the two AlreadyAvailable codes, and any other code
-                    // changes nothing here. Every code that does not throw falls through to the
-                    // next page.
+                    // for Success and for the two AlreadyAvailable codes. A failure code shows
+                    // its error and keeps the page; every other code goes on to the next page.
                     switch ((Error)process.ExitCode)
                     {
                         case Error.Success:
@@ -149,14 +148,15 @@ namespace SetupPagesLib
 
                         case Error.HklmFailed:
                         case Error.HkcuFailed:
+                        case Error.CantCreateHkcu:
                             this.PackageCacheDirectoryPathSelection.ErrorText = Properties.Resources.RedefineWixPackageCache_Error_FailedToRegister;
                             SetupModel.Engine.Log(LogLevel.Error, Properties.Resources.RedefineWixPackageCache_Error_FailedToRegister);
-                            break;
+                            return;
 
                         case Error.DeletedBothReg:
                             this.PackageCacheDirectoryPathSelection.ErrorText = Properties.Resources.RedefineWixPackageCache_Error_FailedToRegister;
                             SetupModel.Engine.Log(LogLevel.Error, "Failed to create registry so deleting the both registeries");
-                            break;
+                            return;
 
                         case Error.HklmAlreadyAvailable:
                             this.PackageCacheDirectoryPathSelection.ErrorText = Properties.Resources.RedefineWixPackageCache_Error_AlreadyAvailable;
@@ -174,9 +174,9 @@ namespace SetupPagesLib
             }
             catch (Exception err)
             {
-                // The exception is sorted by searching its message text for "elevation"; any other
-                // message is shown as an invalid package cache.
-                if (err.Message.ToLower().Contains("elevation"))
+                // A declined elevation prompt (ERROR_CANCELLED, 1223) or a message that names
+                // elevation shows elevation required; anything else an invalid package cache.
+                if (err.Message.ToLower().Contains("elevation") || (err as System.ComponentModel.Win32Exception)?.NativeErrorCode == 1223)
                     this.PackageCacheDirectoryPathSelection.ErrorText = Properties.Resources.RedefineWixPackageCache_Error_ElevationRequired;
                 else
                     this.PackageCacheDirectoryPathSelection.ErrorText = Properties.Resources.RedefineWixPackageCache_Error_InvalidPackageCache;

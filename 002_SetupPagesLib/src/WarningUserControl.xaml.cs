@@ -189,7 +189,7 @@ namespace SetupPagesLib
                 s.Stop();
             }
 
-            if (WarningPage.Visibility == Visibility.Visible)
+            if (Dispatcher.Invoke(() => WarningPage.Visibility) == Visibility.Visible)
             {
                 s.Start();
                 SetupModel.Engine.Log(LogLevel.Standard, "WaitWarningStarted");

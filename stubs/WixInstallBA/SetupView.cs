@@ -58,7 +58,8 @@ namespace WixInstallBA.Views
             _host.Children.Add(control);
         }
 
-        public void ShowAndWait() => Show();
+        /// <summary>Shows the window and returns once it is closed.</summary>
+        public void ShowAndWait() => ShowDialog();
 
         public void ShowPage(string name)
         {
