@@ -97,10 +97,10 @@ namespace StudioBAExtension.calnenix
                 }
 
                 var entries = folder.GetFileSystemInfos();
-                var msi = entries.Length == 1 ? entries[0] as FileInfo : null;
+                var installer = entries.Length == 1 ? entries[0] as FileInfo : null;
                 // An empty folder is also removable. A folder holding, say, an .exe and a log is
                 // kept.
-                if (entries.Length != 0 && (msi == null || !string.Equals(msi.Extension, ".exe", StringComparison.OrdinalIgnoreCase) || (msi.Attributes & FileAttributes.ReparsePoint) != 0))
+                if (entries.Length != 0 && (installer == null || !string.Equals(installer.Extension, ".exe", StringComparison.OrdinalIgnoreCase) || (installer.Attributes & FileAttributes.ReparsePoint) != 0))
                 {
                     InstallerDiagnostics.Log("App installer Studio copies: keeping " + folder.FullName + "; unexpected content: " + string.Join(", ", entries.Select(entry => entry.Name)) + ".");
                     return;
@@ -108,19 +108,19 @@ namespace StudioBAExtension.calnenix
 
                 // Uses the newest of the three times; an empty folder counts only its own, e.g. a
                 // copy cached 40 minutes ago is kept.
-                var modified = new[] { folder.CreationTimeUtc, folder.LastWriteTimeUtc, msi?.CreationTimeUtc ?? DateTime.MinValue }.Max();
+                var modified = new[] { folder.CreationTimeUtc, folder.LastWriteTimeUtc, installer?.CreationTimeUtc ?? DateTime.MinValue }.Max();
                 if (DateTime.UtcNow - modified < RecentCopyAge)
                 {
                     InstallerDiagnostics.Log("App installer Studio copies: keeping " + folder.FullName + "; cached less than an hour ago.");
                     return;
                 }
 
-                long size = msi?.Length ?? 0;
-                if (msi != null)
+                long size = installer?.Length ?? 0;
+                if (installer != null)
                 {
                     // Clears read-only, which would otherwise make the delete fail.
-                    msi.Attributes = FileAttributes.Normal;
-                    msi.Delete();
+                    installer.Attributes = FileAttributes.Normal;
+                    installer.Delete();
                 }
                 // Non-recursive, so anything added since the listing makes the delete fail instead
                 // of being removed.

@@ -264,7 +264,7 @@ namespace StudioBAExtension.calnenix
             try
             {
                 // Force Close is only offered when its caption could be applied.
-                Action quit = restoreSteps.Count > 0
+                Action forceClose = restoreSteps.Count > 0
                     ? () => choice = LockedFilesChoice.ForceClose
                     : (Action)null;
                 WixInstallBA.WixInstallBA.SetupView.ShowModalDialog(
@@ -275,7 +275,7 @@ namespace StudioBAExtension.calnenix
                     {
                         choice = LockedFilesChoice.Retry;
                         return (true, null);
-                    }, quit, SetupView.DialogType.OkCancel, false);
+                    }, forceClose, SetupView.DialogType.OkCancel, false);
             }
             finally
             {

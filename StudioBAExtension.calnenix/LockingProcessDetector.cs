@@ -774,8 +774,8 @@ namespace StudioBAExtension.calnenix
                     process.Kill();
                     // Waits up to 5 seconds for each process in turn. The total wait therefore
                     // grows with the number of processes.
-                    bool wait = process.WaitForExit(ProcessKillWaitMs);
-                    InstallerDiagnostics.Log(string.Format("SwapLockPrompt: Kill requested for {0}, exited={1}.", locker, wait));
+                    bool exited = process.WaitForExit(ProcessKillWaitMs);
+                    InstallerDiagnostics.Log(string.Format("SwapLockPrompt: Kill requested for {0}, exited={1}.", locker, exited));
                 }
                 catch (Exception exception) when (exception is InvalidOperationException ||
                                                   exception is NotSupportedException ||
