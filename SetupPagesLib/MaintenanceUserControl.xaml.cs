@@ -15,7 +15,7 @@ namespace SetupPagesLib
         static readonly LaunchAction[] s_maintenanceActions = { LaunchAction.Repair, LaunchAction.Modify,
           LaunchAction.Uninstall };
 
-        private static System.Windows.DependencyProperty s_maitenanceUserControlProperty;
+        private static System.Windows.DependencyProperty s_maintenanceUserControlProperty;
 
         private static System.Windows.DependencyProperty s_maintenanceUserControlPlannedActionProperty;
 
@@ -28,7 +28,7 @@ namespace SetupPagesLib
         public MaintenanceUserControl()
         {
             InitializeComponent();
-            s_maitenanceUserControlProperty ??= System.Windows.DependencyProperty.Register("InstallState",
+            s_maintenanceUserControlProperty ??= System.Windows.DependencyProperty.Register("InstallState",
             typeof(WixInstallBA.InstallState), typeof(MaintenanceUserControl),
             new System.Windows.PropertyMetadata(WixInstallBA.InstallState.Detecting,
             new System.Windows.PropertyChangedCallback(IsMaintenanceModeOccurredCallback)));
@@ -64,12 +64,12 @@ namespace SetupPagesLib
         /// </summary>
         private void MaintenancePage_DataContextChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
         {
-            System.Windows.Data.Binding useStateBinding = new System.Windows.Data.Binding()
+            System.Windows.Data.Binding installStateBinding = new System.Windows.Data.Binding()
             {
                 Path = new System.Windows.PropertyPath("InstallState"),
                 Source = this.DataContext
             };
-            this.SetBinding(s_maitenanceUserControlProperty, useStateBinding);
+            this.SetBinding(s_maintenanceUserControlProperty, installStateBinding);
         }
 
         /// <summary>

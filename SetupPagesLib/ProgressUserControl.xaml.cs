@@ -49,12 +49,12 @@ namespace SetupPagesLib
                     // after. For example "Read <hyperlink>docs</hyperlink> now" gives "Read ",
                     // "docs", " now".
                     string pre = text.Substring(0, m.Index);
-                    string mat = m.Groups[1].Value;
+                    string linkText = m.Groups[1].Value;
                     string post = text.Substring(m.Index + m.Length);
 
                     BentleyDocumentation.Inlines.Add(new Run(pre));
 
-                    var textElement = new Run(mat);
+                    var textElement = new Run(linkText);
                     // A placeholder "#" URI is needed because RequestNavigate only fires when
                     // NavigateUri is set; the handler launches the help document and marks
                     // navigation handled.

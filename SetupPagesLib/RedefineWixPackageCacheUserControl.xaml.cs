@@ -112,17 +112,17 @@ namespace SetupPagesLib
                 return;
             }
 
-            var appDir = Path.Combine(SetupModel.SafeStringVariable("WixExtractedTempFolder"), "RedefineWixPackageCacheExe.exe");
+            var helperPath = Path.Combine(SetupModel.SafeStringVariable("WixExtractedTempFolder"), "RedefineWixPackageCacheExe.exe");
             // If the helper tool was not extracted, the method returns without an error message
             // and the page does not move on.
-            if (!File.Exists(appDir)) return;
+            if (!File.Exists(helperPath)) return;
 
             // Show the warning dialog and check the user's response
             MessageBoxResult result = MessageBox.Show(Properties.Resources.RedefineWixPackageCache_MessageBox_Text,
                 Properties.Resources.RedefineWixPackageCache_MessageBox_Caption, MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (result != MessageBoxResult.Yes) return;
 
-            ProcessStartInfo startInfo = new ProcessStartInfo(appDir);
+            ProcessStartInfo startInfo = new ProcessStartInfo(helperPath);
             startInfo.UseShellExecute = true;
             startInfo.Verb = "runas";
             startInfo.CreateNoWindow = true;

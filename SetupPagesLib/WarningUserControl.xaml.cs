@@ -35,17 +35,17 @@ namespace SetupPagesLib
         /// </summary>
         private void BootstrapperApplication_Progress(object sender, ProgressEventArgs e)
         {
-            this.WaitForCancelPageSelection();
+            this.WaitForWarningPageSelection();
         }
 
         private void BootstrapperApplication_ExecuteMsiMessage(object sender, ExecuteMsiMessageEventArgs e)
         {
-            this.WaitForCancelPageSelection();
+            this.WaitForWarningPageSelection();
         }
 
         private void BootstrapperApplication_ExecuteProgress(object sender, ExecuteProgressEventArgs e)
         {
-           this.WaitForCancelPageSelection();
+           this.WaitForWarningPageSelection();
         }
 
         #endregion Method
@@ -179,29 +179,29 @@ namespace SetupPagesLib
         /// signals the event, and it logs how long the wait took. It reads Visibility rather than
         /// IsVisible, so a page that is only hidden by its parent still causes a wait.
         /// </summary>
-        private void WaitForCancelPageSelection()
+        private void WaitForWarningPageSelection()
         {
-            Stopwatch s = new Stopwatch();
-            s.Reset();
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Reset();
 
-            if (s.IsRunning)
+            if (stopwatch.IsRunning)
             {
-                s.Stop();
+                stopwatch.Stop();
             }
 
             if (Dispatcher.Invoke(() => WarningPage.Visibility) == Visibility.Visible)
             {
-                s.Start();
+                stopwatch.Start();
                 SetupModel.Engine.Log(LogLevel.Standard, "WaitWarningStarted");
 
                 // There is no timeout, so the engine stays blocked until the page is hidden.
                 s_resetWarningHoldProgressEvent.WaitOne();
             }
 
-            if (s.IsRunning)
+            if (stopwatch.IsRunning)
             {
-                s.Stop();
-                SetupModel.Engine.Log(LogLevel.Standard, $"WaitWarningCompleted : {s.ElapsedMilliseconds}ms");
+                stopwatch.Stop();
+                SetupModel.Engine.Log(LogLevel.Standard, $"WaitWarningCompleted : {stopwatch.ElapsedMilliseconds}ms");
             }
         }
     }
