@@ -143,8 +143,7 @@ namespace StudioBAExtension.calnenix
                             SetStudioUpdatePackageText(StudioBAExtension.StagedPackageId, completed: false);
                         }
 
-                        // 4 is BOOTSTRAPPER_DISPLAY_FULL.
-                        WixInstallBA.WixInstallBA.SetupModel.SetStringVariable("BeDisplayOverride", 4.ToString(CultureInfo.InvariantCulture));
+                        WixInstallBA.WixInstallBA.SetupModel.SetStringVariable("BeDisplayOverride", ((int)Display.Full).ToString(CultureInfo.InvariantCulture));
                     }
                     catch
                     {

@@ -556,7 +556,7 @@ namespace StudioBAExtension.calnenix
         {
             try
             {
-                var signalDir = WixInstallBA.WixInstallBA.SetupModel?.SafeStringVariable("StudioUpdateSignalDir");
+                var signalDir = WixInstallBA.WixInstallBA.SetupModel?.SafeStringVariable(StudioInstallPaths.SignalDirVariable);
                 if (string.IsNullOrEmpty(signalDir) || !Directory.Exists(signalDir)) return;
 
                 // Only delete under TEMP — defence against a corrupt property.

@@ -317,7 +317,7 @@ namespace StudioBAExtension.calnenix
 
         private static void WriteStagedReadySignal()
         {
-            string signalDirectory = WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable("StudioUpdateSignalDir");
+            string signalDirectory = WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable(StudioInstallPaths.SignalDirVariable);
             // Without a signal folder the update is not Studio-driven, and no signal is written.
             if (string.IsNullOrEmpty(signalDirectory))
             {

@@ -50,7 +50,7 @@ namespace StudioBAExtension.calnenix
 
         internal static bool IsStudioDrivenStagedUpdate()
         {
-            return !string.IsNullOrEmpty(WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable("StudioUpdateSignalDir"));
+            return !string.IsNullOrEmpty(WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable(StudioInstallPaths.SignalDirVariable));
         }
 
         internal static void WaitForStudioExit(string installDirectory)
