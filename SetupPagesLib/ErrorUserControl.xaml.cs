@@ -21,7 +21,7 @@ namespace SetupPagesLib
         /// </summary>
         public static readonly DependencyProperty ErrorUserControlProperty =
           DependencyProperty.Register("InstallState", typeof(InstallState),
-          typeof(ErrorUserControl), new PropertyMetadata((InstallState)InstallState.Initializing,
+          typeof(ErrorUserControl), new PropertyMetadata(InstallState.Initializing,
           new PropertyChangedCallback(IsErrorOccuredCallBack)));
 
         /// <summary>
@@ -42,11 +42,9 @@ namespace SetupPagesLib
         {
             // The binding is rebuilt against each new DataContext so IsErrorOccuredCallBack
             // follows the current view model.
-            var propertyToObserve = new PropertyPath("InstallState");
-
             var binding = new Binding
             {
-                Path = propertyToObserve,
+                Path = new PropertyPath("InstallState"),
                 Source = this.DataContext,
             };
 

@@ -20,7 +20,7 @@ namespace SetupPagesLib
         /// </summary>
         public static readonly DependencyProperty FinishUserControlProperty =
            DependencyProperty.Register("InstallState", typeof(InstallState),
-           typeof(FinishUserControl), new PropertyMetadata((InstallState)InstallState.Initializing,
+           typeof(FinishUserControl), new PropertyMetadata(InstallState.Initializing,
            new PropertyChangedCallback(IsFinishOccuredCallBack)));
 
         /// <summary>
@@ -38,11 +38,9 @@ namespace SetupPagesLib
         /// <param name="e"></param>
         private void FinishPage_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            var propertyToObserve = new PropertyPath("InstallState");
-
             var binding = new Binding
             {
-                Path = propertyToObserve,
+                Path = new PropertyPath("InstallState"),
                 Source = this.DataContext,
             };
             // Rebinding on every DataContext change keeps the callback tied to the current view

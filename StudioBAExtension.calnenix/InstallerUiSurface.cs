@@ -265,7 +265,7 @@ namespace StudioBAExtension.calnenix
                 // Force Close is only offered when its caption could be applied.
                 Action forceClose = restoreSteps.Count > 0
                     ? () => choice = LockedFilesChoice.ForceClose
-                    : (Action)null;
+                    : null;
                 WixInstallBA.WixInstallBA.SetupView.ShowModalDialog(
                     Properties.Resources.Prompt_LockedFilesTitle,
                     message,

@@ -65,8 +65,7 @@ namespace StudioBAExtension.calnenix
             ISet<string> directoryPrefixes = BuildDirectoryPrefixes(directories);
             if (directoryPrefixes.Count > 0)
             {
-                Process[] allProcesses = Process.GetProcesses();
-                foreach (Process process in allProcesses)
+                foreach (Process process in Process.GetProcesses())
                 {
                     using (process)
                     {
@@ -113,8 +112,7 @@ namespace StudioBAExtension.calnenix
             if (directoryPrefixes.Count == 0)
                 return processes;
 
-            Process[] allProcesses = Process.GetProcesses();
-            foreach (Process process in allProcesses)
+            foreach (Process process in Process.GetProcesses())
             {
                 using (process)
                 {

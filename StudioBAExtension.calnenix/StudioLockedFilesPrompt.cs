@@ -161,7 +161,7 @@ namespace StudioBAExtension.calnenix
             // Only files-in-use reports from exe packages using this code are answered; all other
             // errors keep the engine's default.
             if (e.ErrorType != WixToolset.BootstrapperApplicationApi.ErrorType.ExePackage
-                || e.ErrorCode != (int?)EmbeddedFilesInUseErrorCode)
+                || e.ErrorCode != EmbeddedFilesInUseErrorCode)
             {
                 return;
             }
